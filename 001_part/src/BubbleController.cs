@@ -58,7 +58,7 @@ public partial class BubbleController : CharacterBody3D
 		if (collider != null)
 		{
 			// Get bubble position
-			Vector3 position = Transform.Origin;
+			Vector3 position = GlobalPosition;
 			// Get collider normal
 			Vector3 normal = collider.GetNormal();
 
@@ -104,7 +104,7 @@ public partial class BubbleController : CharacterBody3D
 	}
 
 	// Function invoked by the soldier who touched the bubble
-	void IsHit(PlayerController player, SoldierController soldier)
+	public void IsHit(PlayerController player, SoldierController soldier)
 	{
 		// Disable the popZone area to protect the bubble from being hit twice
 		// by accident (by soldier or player)

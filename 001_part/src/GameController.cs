@@ -91,6 +91,11 @@ public partial class GameController : Node
 					// the 10s mark.
 					StartCDLabel.Text = $"Game will start in {(int)((StartDelay / 1.5f) - CurrentDelayTime)} or click a button to start";
 					StartCDLabel.SizeFlagsVertical = Control.SizeFlags.Fill | Control.SizeFlags.ExpandFill;
+					// A click ends the intro as if its time had run out
+					if (Input.IsMouseButtonPressed(MouseButton.Left))
+					{
+						CurrentDelayTime = StartDelay;
+					}
 				}
 				else
 				{

@@ -40,6 +40,9 @@ public partial class PlayerController : CharacterBody3D
 	// Menu scene change or reload is too slow to call
 	bool IsDead = false;
 
+	// Whether the left button was held on the last frame, so holding it fires only once
+	bool LeftPressed = false;
+
 	/// <summary>
 	/// Instance is set first so the static reference is valid for any other node that reads it.
 	/// </summary>
@@ -91,6 +94,14 @@ public partial class PlayerController : CharacterBody3D
 			}
 			GameController.Instance.ShowEnding(1);
 		}
+
+		// Each left click fires one pebble once the intro is over, while the player is alive
+		bool leftPressed = Input.IsMouseButtonPressed(MouseButton.Left);
+		if (leftPressed && !LeftPressed && !GameController.Instance.IntroActive && !IsDead)
+		{
+			SpawnBullet();
+		}
+		LeftPressed = leftPressed;
 	}
 
 	public override void _PhysicsProcess(double delta)

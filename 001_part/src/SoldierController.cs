@@ -38,8 +38,8 @@ public partial class SoldierController : CharacterBody3D
 		// Stop all movement after capturing bubble or after dying
 		if (!NavAgent.IsTargetReached())
 		{
-			// The soldier moves along its local +Z axis, not toward the target.
-			Vector3 motionDirection = GlobalTransform.Basis.Z.Normalized();
+			// The soldier moves the way it faces, along its local -Z axis.
+			Vector3 motionDirection = -GlobalTransform.Basis.Z.Normalized();
 			Vector3 targetSnappedDirection = (NavAgent.TargetPosition - GlobalPosition).Normalized();
 			// Nearly aligned (dot > 0.95) snaps to the target; otherwise it turns at most
 			// RotationSpeed degrees per frame.
@@ -76,6 +76,11 @@ public partial class SoldierController : CharacterBody3D
 			if (bubble != null && PopZone.Monitorable)
 			{
 				NavAgent.TargetPosition = bubble.GlobalPosition;
+				// Touching the pop zone of the bubble it chases captures it
+				if (PopZone.GetOverlappingAreas().Contains(bubble.GetNode<Area3D>("PopZone")))
+				{
+					((BubbleController)bubble).IsHit(null, this);
+				}
 			}
 			else
 			{
