@@ -1,5 +1,4 @@
 // The jobs of 002_part (../shared/JOBS.md), on the scenes of its start, stepped frame by frame.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
