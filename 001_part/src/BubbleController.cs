@@ -46,13 +46,12 @@ public partial class BubbleController : CharacterBody3D
 		// Sanity check when the bubble was already captured
 		if (!PopZone.Monitorable)
 		{
-			// Once monitoring is switched off, the bubble frees itself on the next physics frame.
-			QueueFree();
+			// Once monitoring is switched off, the bubble stays still until IsHit's timer frees it.
 			return;
 		}
 
-		// Get collider
-		var collider = MoveAndCollide(new Vector3(0, -5, 1) * MoveSpeed * (float)delta);
+		// Get collider; the motion is turned to the bubble's heading
+		var collider = MoveAndCollide(new Vector3(0, -5, 1).Rotated(Vector3.Up, Rotation.Y) * MoveSpeed * (float)delta);
 		// Only on contact is the heading redrawn, to Forward turned about Up by pi divided by a
 		// random value in [-6, 6].
 		if (collider != null)

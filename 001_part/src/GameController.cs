@@ -10,7 +10,7 @@ public partial class GameController : Node
 	// Flags for controling game state
 	public bool IntroActive = true;
 	/// <summary>
-	/// Only ever read by other scripts; nothing in this class sets it.
+	/// Set by the first ending, so that ShowEnding acts only once.
 	/// </summary>
 	public bool IsGameOver = false;
 
@@ -181,6 +181,13 @@ public partial class GameController : Node
 	// Function that handles the end of the game
 	public void ShowEnding(int ending)
 	{
+		// The victory check calls this every frame until the scene changes
+		if (IsGameOver)
+		{
+			return;
+		}
+		IsGameOver = true;
+
 		// Any ending other than 1 or 2 reloads the current scene.
 		var scenePath = GetTree().CurrentScene.SceneFilePath;
 
@@ -196,7 +203,7 @@ public partial class GameController : Node
 			VictoryEndingLabel.Visible = true;
 		}
 
-		// Load menu scene
-		GetTree().ChangeSceneToFile(scenePath);
+		// Load menu scene once the ending label has shown for 3 seconds; a reload has none to show
+		GetTree().CreateTimer(ending == 1 || ending == 2 ? 3 : 0).Connect("timeout", Callable.From(() => GetTree().ChangeSceneToFile(scenePath)));
 	}
 }

@@ -43,7 +43,7 @@ public partial class SoldierController : CharacterBody3D
 			Vector3 targetSnappedDirection = (NavAgent.TargetPosition - GlobalPosition).Normalized();
 			// Nearly aligned (dot > 0.95) snaps to the target; otherwise it turns at most
 			// RotationSpeed degrees per frame.
-			if (targetSnappedDirection.Dot(Transform.Basis.Z) > 0.95f)
+			if (targetSnappedDirection.Dot(-Transform.Basis.Z) > 0.95f)
 			{
 				LookAt(NavAgent.TargetPosition, Vector3.Up);
 			}
@@ -99,9 +99,11 @@ public partial class SoldierController : CharacterBody3D
 				QueueFree();
 			}
 		}
-
-		// Runs even when the target has been reached, so the facing still tracks TargetPosition.
-		LookAt(NavAgent.TargetPosition, Vector3.Up);
+		else
+		{
+			// Once the target has been reached, the facing still tracks TargetPosition.
+			LookAt(NavAgent.TargetPosition, Vector3.Up);
+		}
 	}
 
 	// Function to pick a random target position

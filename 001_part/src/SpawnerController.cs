@@ -135,9 +135,8 @@ public partial class SpawnerController : Node3D
 	// Function passed down to the soldier controller
 	public void SubtractSoldier()
 	{
-		// Subtracting 3 can push the count negative, which allows extra spawns before the maximum
-		// is reached again.
-		CurrentSoldierSpawn -= 3;
+		// Frees the dead soldier's slot, so one more can spawn
+		CurrentSoldierSpawn -= 1;
 	}
 
 	// Counter soldier spawn helper function

@@ -20,13 +20,22 @@ namespace Godot
 	{
 		readonly GodotObject target;
 		readonly string method;
+		readonly Action action;
 
 		public Callable(GodotObject target, string method) { this.target = target; this.method = method; }
 
-		// A call to a freed object is dropped.
+		Callable(Action action) : this(null, null) => this.action = action;
+
+		public static Callable From(Action action) => new(action);
+
+		// A call to a freed object is dropped; a delegate is always called.
 		internal void Call()
 		{
-			if (GodotObject.IsInstanceValid(target))
+			if (action != null)
+			{
+				action();
+			}
+			else if (GodotObject.IsInstanceValid(target))
 			{
 				target.GetType().GetMethod(method, Type.EmptyTypes).Invoke(target, null);
 			}

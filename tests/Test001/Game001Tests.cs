@@ -145,6 +145,15 @@ public class Game001Tests
 		tree.Run(0.5);
 		Assert.Equal(grown, bubble.Scale);
 		Assert.Equal(floorPoint.GlobalPosition, grounded.GlobalPosition);
+
+		// Off the floor, it moves along the heading that its last contact drew
+		Vector3 heading = new Vector3(0, -5, 1).Rotated(Vector3.Up, grounded.Rotation.Y).Normalized();
+		grounded.GlobalPosition += Vector3.Up;
+		start = grounded.GlobalPosition;
+		tree.Step();
+		step = (grounded.GlobalPosition - start).Normalized();
+		Assert.Equal(heading.X, step.X, 3);
+		Assert.Equal(heading.Z, step.Z, 3);
 	}
 
 	[Fact]
@@ -190,9 +199,10 @@ public class Game001Tests
 		Assert.True(soldier.GlobalPosition.DistanceTo(bubble.GlobalPosition) > 2);
 		tree.Run(0.5);
 		Assert.False(bubble.GetNode<Area3D>("PopZone").Monitorable);
-		Assert.False(GodotObject.IsInstanceValid(bubble));
 		Assert.Equal("Flying", soldier.GetNode<AnimationPlayer>("AnimationPlayer").CurrentAnimation);
 		Assert.True(soldier.GetNode<AudioStreamPlayer3D>("AudioPlayer").Playing);
+		tree.Run(0.8);
+		Assert.False(GodotObject.IsInstanceValid(bubble));
 
 		SoldierController alone = NextSoldier(Spawner, 11);
 		tree.Step();
@@ -238,6 +248,9 @@ public class Game001Tests
 		area.Position = new(0.5f, 0, 0);
 		tree.Step();
 		Assert.True(captured.Visible);
+		tree.Run(2.9);
+		Assert.Equal("Main", tree.CurrentScene.Name);
+		tree.Run(0.1);
 		Assert.Equal("Menu", tree.CurrentScene.Name);
 	}
 
@@ -255,6 +268,7 @@ public class Game001Tests
 		enemy.QueueFree();
 		tree.Run(0.1);
 		Assert.True(victory.Visible);
+		tree.Run(3);
 		Assert.Equal("Menu", tree.CurrentScene.Name);
 	}
 
@@ -266,6 +280,7 @@ public class Game001Tests
 		tree.Step();
 		Assert.False(GodotObject.IsInstanceValid(enemy));
 		Assert.True(GameController.Instance.CapturedEndingLabel.Visible);
+		tree.Run(3);
 		Assert.Equal("Menu", tree.CurrentScene.Name);
 	}
 
