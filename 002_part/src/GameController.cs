@@ -86,7 +86,7 @@ public partial class GameController : Node
     {
         // Returns true for an empty list, so spawners are only checked after the intro has placed
         // them.
-        foreach (var SpawnerController in Controllers) if (!SpawnerController.DonePipe()) return false;
+        foreach (var controller in Controllers) if (!controller.DonePipe()) return false;
         return true;
     }
 

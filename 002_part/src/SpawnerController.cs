@@ -39,13 +39,13 @@ public partial class SpawnerController : Node3D
 
 	private void SpawnBubble()
 	{
-		CharacterBody3D bullet = (CharacterBody3D)Bubble.Instantiate();
-		bullet.Position = BubbleSpawnPoint.GlobalPosition;
-		GetTree().CurrentScene.AddChild(bullet);
-		RealBubble = bullet;
-        BubbleController bubbleController = bullet as BubbleController;
+		CharacterBody3D bubble = (CharacterBody3D)Bubble.Instantiate();
+		bubble.Position = BubbleSpawnPoint.GlobalPosition;
+		GetTree().CurrentScene.AddChild(bubble);
+		RealBubble = bubble;
+        BubbleController bubbleController = bubble as BubbleController;
         bubbleController.Initialize(this);
-		bullet.Name = "Bubble";
+		bubble.Name = "Bubble";
     }
 
 	public void SetNextBubble()
@@ -95,14 +95,14 @@ public partial class SpawnerController : Node3D
 
 		// Soldiers come only while bubbles are still being spawned, at most 4 alive, one every 4
 		// seconds.
-		Node3D solider = (Node3D)Soldier.Instantiate();
-		solider.Position = SoldierSpawnPoint.GlobalPosition;
-		GetTree().CurrentScene.AddChild(solider);
+		Node3D soldier = (Node3D)Soldier.Instantiate();
+		soldier.Position = SoldierSpawnPoint.GlobalPosition;
+		GetTree().CurrentScene.AddChild(soldier);
 		CurrentSoldierSpawnTime = 0f;
 		CurrentSoldierSpawn += 1;
-        SoldierController soliderController = solider as SoldierController;
-        soliderController.Initialize(this);
-		solider.Name = "Soldier";
+        SoldierController soldierController = soldier as SoldierController;
+        soldierController.Initialize(this);
+		soldier.Name = "Soldier";
     }
 
     public bool DonePipe()
