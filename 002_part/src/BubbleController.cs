@@ -29,12 +29,10 @@ public partial class BubbleController : CharacterBody3D
 
     public override void _PhysicsProcess(double delta)
     {
-        float Delta = (float)delta;
-
         // Scale the bubble over time
         if (!ScalingComplete)
         {
-            ScaleTimer += Delta;
+            ScaleTimer += (float)delta;
             // Progress reaches 1 after ScaleDuration seconds; with the default 15 s, after 7.5 s
             // the scale is halfway from 1 to 3, i.e. 2 on each axis.
             float progress = Mathf.Clamp(ScaleTimer / ScaleDuration, 0f, 1f); // Ensure it's between 0 and 1
@@ -62,8 +60,8 @@ public partial class BubbleController : CharacterBody3D
         Godot.Collections.Array<Node3D> overlappingBodies = PopZone.GetOverlappingBodies();
 
         // Check if any of the overlapping bodies is a bullet
-        foreach (Node3D x in overlappingBodies)
-            if (x.Name.ToString().StartsWith("Bullet")) return true;
+        foreach (Node3D body in overlappingBodies)
+            if (body.Name.ToString().StartsWith("Bullet")) return true;
 
         return false;
     }
