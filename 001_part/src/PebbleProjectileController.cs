@@ -45,7 +45,7 @@ public partial class PebbleProjectileController : RigidBody3D
 			// Change velocity
 			PhysicsMaterialOverride = new PhysicsMaterial();
 			LinearVelocity = Vector3.Zero;
-			ApplyImpulse(new Vector3(Direction.X, Direction.Y, Direction.Z) * Speed * (float)delta);
+			ApplyImpulse(Direction * Speed * (float)delta);
 		}
 	}
 

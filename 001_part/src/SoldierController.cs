@@ -89,7 +89,7 @@ public partial class SoldierController : CharacterBody3D
 				{
 					foreach (var area in GetTree().CurrentScene.GetNode("Bubble").GetNode<Area3D>("BubbleArea").GetOverlappingAreas())
 					{
-						if (((Area3D)area).Name == "SoldierCatch")
+						if (area.Name == "SoldierCatch")
 						{
 							IsHit(null, null);
 						}
